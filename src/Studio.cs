@@ -345,7 +345,7 @@ internal class Studio : Form
                 Hide();
                 try
                 {
-                    await System.Threading.Tasks.Task.Delay(480);
+                    await Task.Delay(480);
                     // Schermo virtuale completo: non sostituisce o ritaglia lo screenshot dell’utente.
                     var bounds = SystemInformation.VirtualScreen;
                     using (var image = new Bitmap(bounds.Width, bounds.Height))
@@ -368,7 +368,7 @@ internal class Studio : Form
             {
                 // Unknown actions, and pin or capture in editions that lack them, end up here.
                 // Dispatch runs on the thread pool, and its exception becomes the reply's error.
-                result = await System.Threading.Tasks.Task.Run(() => bridge.Dispatch(action, args));
+                result = await Task.Run(() => bridge.Dispatch(action, args));
             }
         }
         catch (Exception exception) { error = exception.Message; }
