@@ -8,7 +8,7 @@ using System.Collections.Generic;
 // Ponte tra l’interfaccia web e le funzioni locali di Windows.
 internal class Bridge
 {
-    public object Dispatch(string action, Dictionary<string, object> a)
+    public object Dispatch(string action, Dictionary<string, object> args)
     {
         throw new InvalidOperationException("Azione non disponibile.");
     }
