@@ -1,5 +1,5 @@
 // Posts each action to Studio as {n, action, args} and shows every reply beside its request.
-var n = 0, rows = {}, log = document.getElementById('log');
+var n = 0, rows = {}, log = $('log');
 
 function row(text) {
   var item = document.createElement('li');
